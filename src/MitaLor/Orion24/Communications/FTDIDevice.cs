@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Threading;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using OrionUpdate;
 
 namespace MitaLor.Orion24.Communications
 {
