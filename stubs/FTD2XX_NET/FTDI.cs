@@ -162,10 +162,16 @@ namespace FTD2XX_NET
         }
 
         /// <summary>
-        /// Takes up to numBytesToRead bytes from the receive queue without waiting.
+        /// Takes up to numBytesToRead bytes from the receive queue without waiting; ORION_READ_CHUNK
+        /// caps the bytes one call returns, as when a frame arrives in several USB packets.
         /// </summary>
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
+            string chunk = Environment.GetEnvironmentVariable("ORION_READ_CHUNK");
+            if (!string.IsNullOrEmpty(chunk))
+            {
+                numBytesToRead = Math.Min(numBytesToRead, uint.Parse(chunk));
+            }
             lock (this.rxQueue)
             {
                 for (numBytesRead = 0; numBytesRead < numBytesToRead && this.rxQueue.Count > 0; numBytesRead++)

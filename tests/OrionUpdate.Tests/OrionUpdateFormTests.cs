@@ -17,10 +17,11 @@ namespace OrionUpdate.Tests
     /// </summary>
     public class OrionUpdateFormTests
     {
-        private static OrionUpdateForm NewForm(int units, bool recovery)
+        private static OrionUpdateForm NewForm(int units, bool recovery, string readChunk = null)
         {
             Environment.SetEnvironmentVariable("ORION_UNITS", units.ToString());
             Environment.SetEnvironmentVariable("ORION_RECOVERY", recovery ? "1" : null);
+            Environment.SetEnvironmentVariable("ORION_READ_CHUNK", readChunk);
             return new OrionUpdateForm();
         }
 
@@ -59,10 +60,12 @@ namespace OrionUpdate.Tests
             return form.RunUpdate(new BackgroundWorker { WorkerReportsProgress = true });
         }
 
-        [Fact]
-        public void StartAndScanListTheUnitsAndReadTheBoardIDs()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("4")]
+        public void StartAndScanListTheUnitsAndReadTheBoardIDs(string readChunk)
         {
-            using (OrionUpdateForm form = NewForm(2, false))
+            using (OrionUpdateForm form = NewForm(2, false, readChunk))
             {
                 Assert.Equal(txtStatus.Waiting, form.statusLabel.Text);
                 Assert.Null(form.ScanDevices());

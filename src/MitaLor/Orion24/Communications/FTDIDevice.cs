@@ -144,8 +144,9 @@ namespace MitaLor.Orion24.Communications
             // The driver signals receivedDataEvent on incoming characters, and ReadData waits on
             // that event.
             myFtdiDevice.SetEventNotification((uint)FTDI.FT_EVENTS.FT_EVENT_RXCHAR, receivedDataEvent);
-            // The handler is added again on every call, so after several reconnects the worker
-            // would run ReadData once for each subscription.
+            // The handler is removed before it is added, so however often this runs the worker
+            // runs ReadData once.
+            this.dataReceivedHandler.DoWork -= new DoWorkEventHandler(this.ReadData);
             this.dataReceivedHandler.DoWork += new DoWorkEventHandler(this.ReadData);
             if (!this.dataReceivedHandler.IsBusy) { this.dataReceivedHandler.RunWorkerAsync(); }
 
@@ -376,7 +377,8 @@ namespace MitaLor.Orion24.Communications
             // asked for.
             while (bytesRecieved < 6)
             {
-                myFtdiDevice.Read(byteBuffer, 6 - bytesRecieved, ref bytesRead);
+                myFtdiDevice.Read(messageBody, 6 - bytesRecieved, ref bytesRead);
+                Array.Copy(messageBody, 0, byteBuffer, bytesRecieved, bytesRead);
                 bytesRecieved += bytesRead;
             }
             message.dst = byteBuffer[0];
