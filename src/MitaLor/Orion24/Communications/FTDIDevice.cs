@@ -430,7 +430,7 @@ namespace MitaLor.Orion24.Communications
                 {
                     // A reply with cmd 0x01 satisfies any waiter registered with opcode 0x00
                     // whatever its subcode; other replies must match both cmd and sub.
-                    if ( (message.cmd == 0x01 && callbackList[index].opcode == 0x00) || (callbackList[index].opcode == message.cmd && callbackList[index].subcode == message.sub))
+                    if ( (message.cmd == CmdID.STATUS_RSP && callbackList[index].opcode == CmdID.STATUS_REQ) || (callbackList[index].opcode == message.cmd && callbackList[index].subcode == message.sub))
                     {
                         callbackList[index].response = message.data;
                         callbackList[index].mutResponseArrived.Set();
