@@ -152,7 +152,7 @@ namespace MitaLor.Orion24.Communications
 
             // 115200 baud, 8 data bits, 1 stop bit, no parity, no flow control; 0x11 and 0x13 are
             // only the XON/XOFF characters passed to the call.
-            if (myFtdiDevice.SetBaudRate(Convert.ToUInt32(115200)) != FTDI.FT_STATUS.FT_OK)
+            if (myFtdiDevice.SetBaudRate(115200) != FTDI.FT_STATUS.FT_OK)
             {
                 return -2;
             }
@@ -198,7 +198,7 @@ namespace MitaLor.Orion24.Communications
 
                     // Indexes ftdiDeviceList, which OpenDevice fills, so OpenDevice has to run
                     // first and the device count must not have changed since.
-                    strList.Add(ftdiDeviceList[index].Description.ToString() + " (" + comPort + ")");
+                    strList.Add(ftdiDeviceList[index].Description + " (" + comPort + ")");
 
                     myFtdiDevice.Close();
                 }
@@ -354,13 +354,13 @@ namespace MitaLor.Orion24.Communications
 
 
             // Discards bytes until preamble1 is found or the receive buffer reports empty.
-            while (byteBuffer[0] != Convert.ToInt32(preamble1) && bytesToRead > 0)
+            while (byteBuffer[0] != preamble1 && bytesToRead > 0)
             {
                 myFtdiDevice.GetRxBytesAvailable(ref bytesToRead);
                 myFtdiDevice.Read(byteBuffer, 1, ref bytesRead);
             }
 
-            if (byteBuffer[0] != Convert.ToInt32(preamble1))
+            if (byteBuffer[0] != preamble1)
             {
                 // not found yet so return
                 return FTDI.FT_STATUS.FT_IO_ERROR;
@@ -368,7 +368,7 @@ namespace MitaLor.Orion24.Communications
             // found so check the second char
             myFtdiDevice.Read(byteBuffer, 1, ref bytesRead);
 
-            if (byteBuffer[0] != Convert.ToInt32(preamble2))
+            if (byteBuffer[0] != preamble2)
             {
                 return FTDI.FT_STATUS.FT_IO_ERROR;
             }
@@ -390,7 +390,7 @@ namespace MitaLor.Orion24.Communications
             message.sub = byteBuffer[3];
             tempChecksum += byteBuffer[3];
             // Length is little-endian, so bytes 0x10 0x02 give 0x0210, which is 528.
-            message.len = (ushort)((ushort)byteBuffer[4] | ((ushort)byteBuffer[5] << 8));
+            message.len = (ushort)(byteBuffer[4] | (byteBuffer[5] << 8));
             tempChecksum += byteBuffer[4];
             tempChecksum += byteBuffer[5];
             bytesRecieved = 0;
@@ -418,7 +418,7 @@ namespace MitaLor.Orion24.Communications
                 bytesRecieved += bytesRead;
             }
             // save the checksum
-            message.checksum = (ushort)((ushort)checkSum[0] | ((ushort)checkSum[1] << 8));
+            message.checksum = (ushort)(checkSum[0] | (checkSum[1] << 8));
             if (tempChecksum != message.checksum)
             {
                 MessageBox.Show("Upgrade failed checksum test. Please check connections, rescan and try again");
@@ -449,7 +449,7 @@ namespace MitaLor.Orion24.Communications
             byte[] buffer;
             int index;
             uint bytesWritten = 0;
-            ushort checkSum = (ushort)0;
+            ushort checkSum = 0;
 
             // Frame size is len plus 10: 2 preamble bytes, 6 header bytes and 2 checksum bytes. A
             // 4-byte body gives a 14-byte frame.
@@ -460,35 +460,35 @@ namespace MitaLor.Orion24.Communications
             buffer[2] = dst;
             // Same checksum as on receive: a ushort sum from dst through the body that wraps at
             // 65536, stored low byte first.
-            checkSum += (ushort)dst;
+            checkSum += dst;
             buffer[3] = SrcDstID.USB;
             checkSum += SrcDstID.USB;
             buffer[4] = cmd;
-            checkSum += (ushort)cmd;
+            checkSum += cmd;
             buffer[5] = sub;
-            checkSum += (ushort)sub;
+            checkSum += sub;
             buffer[6] = (byte)(len & 0x00FF);
-            checkSum += (ushort)buffer[6];
+            checkSum += buffer[6];
             buffer[7] = (byte)(len >> 8);
-            checkSum += (ushort)buffer[7];
+            checkSum += buffer[7];
             for (index = 0; index < len; index++)
             {
                 // body must hold at least len bytes; a null body is allowed only when len is 0.
                 buffer[index + 8] = body[index];
-                checkSum += (ushort)body[index];
+                checkSum += body[index];
             }
 
             buffer[len + 8] = (byte)(checkSum & 0x00FF);
             buffer[len + 9] = (byte)(checkSum >> 8);
 
-            ret = this.myFtdiDevice.Write(buffer, (int)len + 10, ref bytesWritten);
+            ret = this.myFtdiDevice.Write(buffer, len + 10, ref bytesWritten);
             if (ret != FTDI.FT_STATUS.FT_OK)
             {
                 return ret;
             }
 
             // Any partial write is reported as an I/O error; the remaining bytes are not retried.
-            if (bytesWritten != ((int)len + 10))
+            if (bytesWritten != len + 10)
             {
                 return FTDI.FT_STATUS.FT_IO_ERROR;
             }
