@@ -104,10 +104,8 @@ namespace FTD2XX_NET
                     break;
                 case 0x14: // BBM_FLASH_REQ
                 case 0x15: // HDC_FLASH_REQ
-                    int board = cmd - 0x13;
-                    if (this.blocks.ContainsKey(imageBlocks[board]))
+                    if (this.StartImage(cmd - 0x13))
                     {
-                        this.images[board] = new List<byte>(this.blocks[imageBlocks[board]]);
                         Answer(answer, cmd, sub, new List<byte>());
                     }
                     break;
@@ -115,13 +113,25 @@ namespace FTD2XX_NET
                     Console.Error.WriteLine("ORION stand-in: display row {0}: \"{1}\"", sub, Encoding.ASCII.GetString(data.ToArray()).TrimEnd('\0'));
                     break;
                 case 0x12: // MASTER_RST: no answer; starts the stored MST image
-                    if (this.blocks.ContainsKey(imageBlocks[0]))
-                    {
-                        this.images[0] = new List<byte>(this.blocks[imageBlocks[0]]);
-                    }
+                    this.StartImage(0);
                     this.recovery = false;
                     break;
             }
+        }
+
+        /// <summary>
+        /// Makes a board run the block stored for it, if there is one.
+        /// </summary>
+        /// <returns>Whether a block was stored.</returns>
+        private bool StartImage(int board)
+        {
+            List<byte> block;
+            if (!this.blocks.TryGetValue(imageBlocks[board], out block))
+            {
+                return false;
+            }
+            this.images[board] = new List<byte>(block);
+            return true;
         }
 
         /// <summary>
