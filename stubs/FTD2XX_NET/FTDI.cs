@@ -47,6 +47,7 @@ namespace FTD2XX_NET
         private uint openIndex = 0;
         private OrionUnit openUnit = null;
         private EventWaitHandle rxEvent = null;
+        private readonly string readChunk = Environment.GetEnvironmentVariable("ORION_READ_CHUNK");
 
         #region Device list
 
@@ -162,15 +163,15 @@ namespace FTD2XX_NET
         }
 
         /// <summary>
-        /// Takes up to numBytesToRead bytes from the receive queue without waiting; ORION_READ_CHUNK
-        /// caps the bytes one call returns, as when a frame arrives in several USB packets.
+        /// Takes up to numBytesToRead bytes from the receive queue without waiting; ORION_READ_CHUNK,
+        /// read when this object is made, caps the bytes one call returns, as when a frame arrives
+        /// in several USB packets.
         /// </summary>
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
-            string chunk = Environment.GetEnvironmentVariable("ORION_READ_CHUNK");
-            if (!string.IsNullOrEmpty(chunk))
+            if (!string.IsNullOrEmpty(this.readChunk))
             {
-                numBytesToRead = Math.Min(numBytesToRead, uint.Parse(chunk));
+                numBytesToRead = Math.Min(numBytesToRead, uint.Parse(this.readChunk));
             }
             lock (this.rxQueue)
             {
